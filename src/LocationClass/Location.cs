@@ -478,7 +478,10 @@ namespace torneTec.EIF
         /// <returns>List of lines.</returns>
         public IEnumerable<string> ReadLines()
         {
-            return ReadLines(OpenStream(FileMode.Open));
+            using (StreamReader reader = OpenStream(FileMode.Open))
+            {
+                return ReadLines(reader);
+            }
         }
         /// <summary>
         /// Read all lines of given streamreader.

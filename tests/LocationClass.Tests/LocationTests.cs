@@ -108,9 +108,10 @@ namespace torneTec.EIF.Tests
         }
 
         [Fact]
-        public void ReadLinesReadsAPlainFile()
+        public void ReadLinesReadsAPlainFileAndClosesIt()
         {
             Assert.Equal(new[] { "first", "second" }, new Location(Write("r.txt", "first", "second")).ReadLines());
+            File.Open(dir + "\\r.txt", FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
