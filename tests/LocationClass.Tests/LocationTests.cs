@@ -56,23 +56,23 @@ namespace torneTec.EIF.Tests
         [Fact]
         public void ImportReadsTypesAndIgnoresATypeNameImportedBefore()
         {
-            Import("<T Type='J1' Prefix='file://'><Postfix>.j1a</Postfix><Postfix>.j1b</Postfix></T>"
-                + "<T Type='J1' Prefix='file://'><Postfix>.j1c</Postfix></T>");
-            Assert.Equal("J1", new Location("a", "file://x\\a.j1a").GetObjType());
-            Assert.Equal("J1", new Location("b", "file://x\\b.j1b").GetObjType());
-            Assert.Equal("Unknown", new Location("c", "file://x\\c.j1c").GetObjType());
+            Import("<T Type='Notes' Prefix='file://'><Postfix>.note</Postfix><Postfix>.memo</Postfix></T>"
+                + "<T Type='Notes' Prefix='file://'><Postfix>.jot</Postfix></T>");
+            Assert.Equal("Notes", new Location("a", "file://x\\a.note").GetObjType());
+            Assert.Equal("Notes", new Location("b", "file://x\\b.memo").GetObjType());
+            Assert.Equal("Unknown", new Location("c", "file://x\\c.jot").GetObjType());
         }
 
         [Fact]
         public void TypeIsFoundByPrefixPostfixAndContent()
         {
-            Import("<T Type='J2Text' Prefix='file://'><Postfix>.j2txt</Postfix></T>"
-                + "<T Type='J2List' Prefix='file://'><Postfix>.j2csv</Postfix><Content>^id;name$</Content></T>");
-            Assert.Equal("J2Text", new Location("t", "file://x\\t.j2txt").GetObjType());
-            Assert.Equal("Unknown", new Location("h", "http://x\\t.j2txt").GetObjType());
-            Assert.Equal("J2List", new Location("l", Write("l.j2csv", "# people", "id;name", "1;Ada")).GetObjType());
-            Assert.Equal("Unknown", new Location("o", Write("o.j2csv", "x;y")).GetObjType());
-            Assert.Equal("Unknown", new Location("n", "file://x\\n.j2none").GetObjType());
+            Import("<T Type='Report' Prefix='file://'><Postfix>.report</Postfix></T>"
+                + "<T Type='PeopleList' Prefix='file://'><Postfix>.people</Postfix><Content>^id;name$</Content></T>");
+            Assert.Equal("Report", new Location("t", "file://x\\t.report").GetObjType());
+            Assert.Equal("Unknown", new Location("h", "http://x\\t.report").GetObjType());
+            Assert.Equal("PeopleList", new Location("l", Write("l.people", "# people", "id;name", "1;Ada")).GetObjType());
+            Assert.Equal("Unknown", new Location("o", Write("o.people", "x;y")).GetObjType());
+            Assert.Equal("Unknown", new Location("n", "file://x\\n.none").GetObjType());
         }
 
         [Fact]
@@ -117,7 +117,7 @@ namespace torneTec.EIF.Tests
         [Fact]
         public void DpkgAndEifpAreEncryptedOtherFilesStayPlain()
         {
-            Import("<T Type='J6Package' Prefix='file://'><Postfix>.dpkg</Postfix><Content>^secret$</Content></T>");
+            Import("<T Type='DataPackage' Prefix='file://'><Postfix>.dpkg</Postfix><Content>^secret$</Content></T>");
             string url = "file://" + dir + "\\p.dpkg";
             using (StreamWriter writer = new StreamWriter(new Location(url).OpenCryptStream(FileMode.Create, FileAccess.Write, FileShare.None)))
             {
@@ -126,7 +126,7 @@ namespace torneTec.EIF.Tests
             }
             Assert.DoesNotContain("secret", Encoding.ASCII.GetString(File.ReadAllBytes(dir + "\\p.dpkg")));
             Location package = new Location("p", url);
-            Assert.Equal("J6Package", package.GetObjType());
+            Assert.Equal("DataPackage", package.GetObjType());
             Assert.Equal(new[] { "header", "secret" }, package.ReadLines());
 
             foreach (string name in new[] { "e.eifp", "e.txt" })
