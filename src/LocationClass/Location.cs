@@ -452,17 +452,17 @@ namespace torneTec.EIF
                 des.Key = Encoding.ASCII.GetBytes(key);
                 des.IV = Encoding.ASCII.GetBytes(key);
 
-                ICryptoTransform desDecrypt = null;
+                ICryptoTransform desTransform = null;
                 CryptoStream cs = null;
                 if ((fileAccess & FileAccess.Read) == FileAccess.Read)
                 {
-                    desDecrypt = des.CreateDecryptor();
-                    cs = new CryptoStream(fs, desDecrypt, CryptoStreamMode.Read);
+                    desTransform = des.CreateDecryptor();
+                    cs = new CryptoStream(fs, desTransform, CryptoStreamMode.Read);
                 }
                 else
                 {
-                    desDecrypt = des.CreateEncryptor();
-                    cs = new CryptoStream(fs, desDecrypt, CryptoStreamMode.Write);
+                    desTransform = des.CreateEncryptor();
+                    cs = new CryptoStream(fs, desTransform, CryptoStreamMode.Write);
                 }
                 
                 gch.Free(); // defix in memory
